@@ -68,7 +68,7 @@ public partial class SvgEditorCanvas : UserControl
         if (!_pen.IsActive || _doc == null) return;
         PenPreviewCanvas.Width = _doc.Width; PenPreviewCanvas.Height = _doc.Height;
 
-        var d = _pen.BuildPath(closed: false);
+        var d = _pen.BuildPath(close: false);
         if (string.IsNullOrWhiteSpace(d)) return;
         try
         {
