@@ -1,11 +1,9 @@
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using SkiaSharp;
 using CylaLio.Svg.Models;
 
 namespace CylaLio.Svg.Services;
@@ -28,15 +26,10 @@ public static class ExportService
         int w = (int)(doc.Width * scale);
         int h = (int)(doc.Height * scale);
         var bmp = Render(surface, w, h, transparent: true);
-        var pixels = new byte[w * h * 4];
-        bmp.CopyPixels(pixels, w * 4, 0);
-        using var skBitmap = new SKBitmap(w, h, SKColorType.Rgba8888, SKAlphaType.Premul);
-        IntPtr ptr = skBitmap.GetPixels();
-        Marshal.Copy(pixels, 0, ptr, pixels.Length);
-        using var image = SKImage.FromBitmap(skBitmap);
-        using var data = image.Encode(SKEncodedImageFormat.Gif, 100);
+        var enc = new GifBitmapEncoder();
+        enc.Frames.Add(BitmapFrame.Create(bmp));
         using var fs = File.Create(path);
-        data.SaveTo(fs);
+        enc.Save(fs);
     }
 
     static RenderTargetBitmap Render(FrameworkElement surface, int w, int h, bool transparent)

@@ -186,10 +186,8 @@ public static class SvgSerializer
         }
 
         var xdoc = new XDocument(new XDeclaration("1.0", "utf-8", null), svg);
-        var sb = new StringBuilder();
-        using var writer = new StringWriter(sb);
-        xdoc.Save(writer, SaveOptions.DisableFormatting);
-        return sb.ToString();
+        // 不经 StringWriter 保存：那样声明会写成 encoding="utf-16"，而文件按 UTF-8 写出
+        return xdoc.Declaration + xdoc.ToString(SaveOptions.DisableFormatting);
     }
 
     /// <summary>Recursively emit gradient / filter defs for all serialised elements.</summary>
