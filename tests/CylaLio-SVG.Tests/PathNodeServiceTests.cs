@@ -1,3 +1,4 @@
+using System.Reflection;
 using CylaLio.Svg.Models;
 using CylaLio.Svg.Services;
 using Xunit;
@@ -31,5 +32,42 @@ public class PathNodeServiceTests
         var path = Path("M 0 0 L 10 0");
         Assert.False(PathNodeService.DeleteNode(path, 1));
         Assert.Equal("M 0 0 L 10 0", path.GetAttr("d"));
+    }
+
+    [Theory]
+    [InlineData("M 0 0 L 10 0 L 20 0 L 30 0", 2, "M 0 0 L 10 0 L 30 0")]
+    [InlineData("M 0 0 C 5 5 10 5 15 0 L 30 0", 1, "M 0 0 L 30 0")]
+    [InlineData("M 0 0 C 5 5 10 5 15 0 L 30 0", 2, "M 0 0 L 30 0")]
+    [InlineData("M 0 0 C 5 5 10 5 15 0 L 30 0", 3, "M 0 0 L 30 0")]
+    [InlineData("M 0 0 L 10 0 L 20 0", 0, "M 10 0 L 20 0")]
+    [InlineData("M 0 0 L 10 0 20 0 L 30 0", 1, "M 0 0 L 20 0 L 30 0")]
+    public void DeleteNode_LeavesValidPathData(string d, int node, string expected)
+    {
+        var path = Path(d);
+        Assert.True(PathNodeService.DeleteNode(path, node));
+        Assert.Equal(expected, path.GetAttr("d"));
+    }
+
+    [Theory]
+    [InlineData("M 0 10 Q 30 50 0 90 Q -30 50 0 10 Z", 0, 1, 11, "M 1 11 Q 30 50 0 90 Q -30 50 0 10 Z")]
+    [InlineData("M 0 40 A 40 40 0 0 1 40 0", 0, 2, 42, "M 2 42 A 40 40 0 0 1 40 0")]
+    [InlineData("m 5 5 l 10 0 l 0 10", 2, 20, 20, "M 5 5 L 15 5 L 20 20")]
+    public void UpdateNode_KeepsOtherCommandsAndWritesAbsoluteLetters(string d, int node, double x, double y, string expected)
+    {
+        var path = Path(d);
+        PathNodeService.UpdateNode(path, node, x, y);
+        Assert.Equal(expected, path.GetAttr("d"));
+    }
+
+    [Fact]
+    public void InsertAfterCurveAnchor_GoesRightAfterTheCurve()
+    {
+        // InsertAnchorNear 要 WPF 的 Point，这里直接调它插入时用的方法
+        var insert = typeof(PathNodeService).GetMethod("InsertLineAfterAnchorOrdinal", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var tokens = "M 0 0 C 5 5 10 5 15 0 L 30 0".Split(' ').ToList();
+
+        insert.Invoke(null, [tokens, 1, 99d, 99d]);
+
+        Assert.Equal("M 0 0 C 5 5 10 5 15 0 L 99 99 L 30 0", string.Join(" ", tokens));
     }
 }

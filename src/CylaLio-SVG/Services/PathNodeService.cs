@@ -141,7 +141,7 @@ public static class PathNodeService
     {
         var nodes = ParseNodes(path).ToList();
         if (nodeIndex < 0 || nodeIndex >= nodes.Count) return false;
-        if (nodes[nodeIndex].Role == "anchor" && nodes.Count(n => n.Role == "anchor") <= 2) return false;
+        if (nodes.Count(n => n.Role == "anchor") <= 2) return false;
         var tokens = Tokenize(path.GetAttr("d", ""));
         RemoveNodeFromTokens(tokens, nodeIndex, nodes);
         path.SetAttr("d", string.Join(" ", tokens).Trim());
@@ -215,6 +215,12 @@ public static class PathNodeService
             }
             else if (C == 'C')
             {
+                if (ord == anchorOrdinal)
+                {
+                    insertAt = i + 6;
+                    break;
+                }
+
                 ord++;
                 i += 6;
             }
@@ -262,7 +268,10 @@ public static class PathNodeService
                 {
                     tokens.RemoveAt(i);
                     tokens.RemoveAt(i);
-                    if (C == 'M' && i < tokens.Count) tokens[i] = "L";
+                    // 删起点：下一段的终点成为新起点（去掉其 L，或 C 和它的两个控制点）
+                    var next = i < tokens.Count ? char.ToUpperInvariant(tokens[i][0]) : ' ';
+                    if (C == 'M' && next is 'L' or 'C') tokens.RemoveRange(i, next == 'C' ? 5 : 1);
+                    DropEmptyCommand(tokens, i);
                     return;
                 }
 
@@ -274,6 +283,7 @@ public static class PathNodeService
                 if (ordinal == nodeIndex)
                 {
                     tokens.RemoveAt(i);
+                    DropEmptyCommand(tokens, i);
                     return;
                 }
 
@@ -282,23 +292,11 @@ public static class PathNodeService
             }
             else if (C == 'C')
             {
-                if (ordinal == nodeIndex)
+                // 删 C 段的任一结点（两个控制点或终点）都去掉整段
+                if (nodeIndex >= ordinal && nodeIndex <= ordinal + 2)
                 {
                     for (var x = 0; x < 6; x++) tokens.RemoveAt(i);
-                    return;
-                }
-
-                if (ordinal + 1 == nodeIndex)
-                {
-                    tokens.RemoveAt(i + 2);
-                    tokens.RemoveAt(i + 2);
-                    return;
-                }
-
-                if (ordinal + 2 == nodeIndex)
-                {
-                    tokens.RemoveAt(i + 4);
-                    tokens.RemoveAt(i + 4);
+                    DropEmptyCommand(tokens, i);
                     return;
                 }
 
@@ -315,6 +313,13 @@ public static class PathNodeService
                 i++;
             }
         }
+    }
+
+    /// <summary>刚删掉的数字前是命令字母、后面再没有数字时，连字母一起删掉。</summary>
+    static void DropEmptyCommand(List<string> tokens, int i)
+    {
+        if (i > 0 && char.IsLetter(tokens[i - 1][0]) && (i == tokens.Count || char.IsLetter(tokens[i][0])))
+            tokens.RemoveAt(i - 1);
     }
 
     static (double dist, double px, double py) DistToSegment(double px, double py, double x1, double y1, double x2, double y2)
@@ -340,7 +345,9 @@ public static class PathNodeService
             if (char.IsLetter(tokens[ti][0]))
             {
                 cmd = tokens[ti][0];
-                sb.Append(tokens[ti]).Append(' ');
+                // 结点坐标一律按绝对值写回，所以这几种命令写成大写字母
+                var upper = char.ToUpperInvariant(cmd.Value);
+                sb.Append(upper is 'M' or 'L' or 'H' or 'V' or 'C' ? upper : cmd.Value).Append(' ');
                 ti++;
                 continue;
             }
@@ -402,6 +409,8 @@ public static class PathNodeService
             }
             else
             {
+                // Q / A 等不编辑的命令：数字原样保留
+                sb.Append(tokens[ti]).Append(' ');
                 ti++;
             }
         }

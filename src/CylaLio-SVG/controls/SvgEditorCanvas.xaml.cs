@@ -346,7 +346,7 @@ public partial class SvgEditorCanvas : UserControl
         var el = ElementBounds.FindById(_doc, _selection.First());
         if (el == null || el.Type != "path") return;
         var before = el.Clone(false);
-        if (!PathNodeService.InsertAnchorNear(el, SnapPoint(_lastDocPos))) return;
+        if (!PathNodeService.InsertAnchorNear(el, ToPathCoords(el, SnapPoint(_lastDocPos)))) return;
         var after = new Dictionary<string, SvgElementModel> { [el.Id] = el.Clone(false) };
         EditCommitted?.Invoke(new Dictionary<string, SvgElementModel> { [el.Id] = before }, after, "添加节点");
         DocumentChanged?.Invoke();
@@ -535,9 +535,11 @@ public partial class SvgEditorCanvas : UserControl
         var pel = ElementBounds.FindById(_doc, _selection.First());
         if (pel?.Type != "path" || pel.Locked) return;
         _pathNodes = PathNodeService.ParseNodes(pel).ToList();
+        var shown = PathDisplayMatrix(pel);
         for (int i = 0; i < _pathNodes.Count; i++)
         {
             var n = _pathNodes[i];
+            var at = shown.Transform(new Point(n.X, n.Y));
             bool selected = SelectedPathNodeIndex == i;
             var color = n.Role switch
             {
@@ -554,10 +556,29 @@ public partial class SvgEditorCanvas : UserControl
                 Tag = $"pathnode:{i}",
                 IsHitTestVisible = false
             };
-            Canvas.SetLeft(rect, n.X - sz / 2);
-            Canvas.SetTop(rect, n.Y - sz / 2);
+            Canvas.SetLeft(rect, at.X - sz / 2);
+            Canvas.SetTop(rect, at.Y - sz / 2);
             OverlayCanvas.Children.Add(rect);
         }
+    }
+
+    /// <summary>d 坐标 → 画布显示位置：与 SvgRenderer.ApplyPathTransform 相同，先绕 d 包围盒左上角缩放 _sx/_sy，再平移 _ox/_oy。</summary>
+    private static Matrix PathDisplayMatrix(SvgElementModel path)
+    {
+        var m = Matrix.Identity;
+        var b = Geometry.Parse(path.GetAttr("d", "M0,0")).Bounds;
+        if (b.IsEmpty) return m;
+        m.ScaleAt(path.GetDouble("_sx", 1), path.GetDouble("_sy", 1), b.X, b.Y);
+        m.Translate(path.GetDouble("_ox", 0), path.GetDouble("_oy", 0));
+        return m;
+    }
+
+    /// <summary>画布上的点 → path 的 d 坐标。</summary>
+    private static Point ToPathCoords(SvgElementModel path, Point docPos)
+    {
+        var m = PathDisplayMatrix(path);
+        m.Invert();
+        return m.Transform(docPos);
     }
 
     private string? HitTestHandle(Point pos)
@@ -690,7 +711,7 @@ public partial class SvgEditorCanvas : UserControl
             if (sel?.Type == "path" && !sel.Locked)
             {
                 var before = sel.Clone(false);
-                if (PathNodeService.InsertAnchorNear(sel, SnapPoint(pos)))
+                if (PathNodeService.InsertAnchorNear(sel, ToPathCoords(sel, SnapPoint(pos))))
                 {
                     var afterDict = new Dictionary<string, SvgElementModel>();
                     afterDict[sel.Id] = sel.Clone(false);
@@ -941,7 +962,7 @@ public partial class SvgEditorCanvas : UserControl
             if (m == null || !_dragSnapshot.TryGetValue(id, out var snap)) return;
             m.SetAttr("d", snap.GetAttr("d", ""));
             int idx = int.Parse(_dragMode["pathnode:".Length..]);
-            var p = SnapPoint(pos);
+            var p = ToPathCoords(m, SnapPoint(pos));
             PathNodeService.UpdateNode(m, idx, p.X, p.Y);
             RefreshElementsOnly();
         }
