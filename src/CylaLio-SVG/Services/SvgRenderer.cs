@@ -302,6 +302,10 @@ namespace CylaLio.Svg.Services
         private static void ApplyPaint(Shape s, SvgElementModel m)
         {
             var rect = ElementBounds.GetUnrotatedBounds(m);
+            // 渐变画刷是 Absolute 的，坐标相对形状自身；用 Canvas.SetLeft/SetTop 放置的形状要减去它的位置
+            double left = Canvas.GetLeft(s), top = Canvas.GetTop(s);
+            if (!double.IsNaN(left)) rect.X -= left;
+            if (!double.IsNaN(top)) rect.Y -= top;
             s.Fill = GradientHelper.FillMode(m) != "solid"
                 ? GradientHelper.ParseFill(m, rect)
                 : ParseBrush(m.GetAttr("fill", "none"));
