@@ -31,4 +31,27 @@ public class ElementResizeTests
         Assert.Equal((5d, 7d, 120d, 0d),
             (line.GetDouble("x1"), line.GetDouble("y1"), line.GetDouble("x2"), line.GetDouble("y2")));
     }
+
+    [Theory]
+    [InlineData("resize-nw", -10, -10)]
+    [InlineData("resize-ne", 10, -10)]
+    [InlineData("resize-sw", -10, 10)]
+    public void Ellipse_CornerDraggedOutwardGrows(string handle, double dx, double dy)
+    {
+        var ellipse = Resize(ElementFactory.Create("ellipse", 0, 0), handle, dx, dy);
+        Assert.Equal((55d, 35d), (ellipse.GetDouble("rx"), ellipse.GetDouble("ry")));
+    }
+
+    [Theory]
+    [InlineData("resize-nw", -10, -10)]
+    [InlineData("resize-n", 0, -10)]
+    [InlineData("resize-ne", 10, -10)]
+    [InlineData("resize-e", 10, 0)]
+    [InlineData("resize-s", 0, 10)]
+    [InlineData("resize-w", -10, 0)]
+    public void Circle_EveryHandleDraggedOutwardGrows(string handle, double dx, double dy)
+    {
+        var circle = Resize(ElementFactory.Create("circle", 0, 0), handle, dx, dy);
+        Assert.Equal(45, circle.GetDouble("r"));
+    }
 }

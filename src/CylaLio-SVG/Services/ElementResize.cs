@@ -107,6 +107,7 @@ public static class ElementResize
             "resize-w" or "resize-sw" => -dx,
             "resize-s" => dy,
             "resize-n" => -dy,
+            "resize-nw" => -Math.Min(dx, dy),
             _ => Math.Max(dx, dy)
         };
         m.SetDouble("cx", cx); m.SetDouble("cy", cy);
@@ -141,8 +142,12 @@ public static class ElementResize
                 m.SetDouble("ry", System.Math.Max(2, ry + (uniform ? dx : dy) / 2));
                 break;
             default:
-                m.SetDouble("rx", System.Math.Max(2, rx + dx / 2));
-                m.SetDouble("ry", System.Math.Max(2, ry + dy / 2));
+                // 角控制柄：拖向外侧变大，对边不动（与 w / n 相同）
+                bool west = handle.EndsWith('w'), north = handle.StartsWith("resize-n");
+                m.SetDouble("rx", System.Math.Max(2, rx + (west ? -dx : dx) / 2));
+                m.SetDouble("ry", System.Math.Max(2, ry + (north ? -dy : dy) / 2));
+                if (west) m.SetDouble("cx", cx + dx / 2);
+                if (north) m.SetDouble("cy", cy + dy / 2);
                 break;
         }
     }
@@ -202,6 +207,7 @@ public static class ElementResize
         if (string.IsNullOrWhiteSpace(pts)) return;
 
         var bounds = ElementBounds.GetBounds(snap);
+        bool west = handle.EndsWith('w'), north = handle.StartsWith("resize-n");
 
         var newBounds = handle switch
         {
@@ -211,8 +217,10 @@ public static class ElementResize
                 System.Math.Max(4, bounds.Width + dx), bounds.Height),
             "resize-s" => new System.Windows.Rect(bounds.X, bounds.Y,
                 bounds.Width, System.Math.Max(4, bounds.Height + dy)),
-            _ => new System.Windows.Rect(bounds.X + dx, bounds.Y + dy,
-                System.Math.Max(4, bounds.Width + dx), System.Math.Max(4, bounds.Height + dy))
+            // 被拖的边跟随指针，对边不动（与 ScalePath 相同）
+            _ => new System.Windows.Rect(west ? bounds.X + dx : bounds.X, north ? bounds.Y + dy : bounds.Y,
+                System.Math.Max(4, bounds.Width + (west ? -dx : handle == "resize-ne" ? dx : 0)),
+                System.Math.Max(4, bounds.Height + (north ? -dy : handle == "resize-sw" ? dy : 0)))
         };
 
         if (bounds.Width < 0.01 || bounds.Height < 0.01) return;
