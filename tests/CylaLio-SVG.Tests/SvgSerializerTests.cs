@@ -39,7 +39,7 @@ public class SvgSerializerTests
             Assert.Equal(("linear", "#ff0000", "#0000ff", 45d),
                 (rect.GetAttr("_fillMode"), rect.GetAttr("_gradC1"), rect.GetAttr("_gradC2"), rect.GetDouble("_gradAngle")));
             Assert.Equal(("1", 5d, 3d), (rect.GetAttr("_shadow"), rect.GetDouble("_shadowDx"), rect.GetDouble("_blur")));
-            Assert.DoesNotContain(rect.Attributes.Keys, k => k.StartsWith("data-grad") || k.StartsWith("data-shadow") || k is "data-rot" or "data-blur" or "filter");
+            Assert.DoesNotContain(rect.Attributes.Keys, k => k.StartsWith("data-") || k is "filter" or "transform");
 
             Assert.Equal("translate(10,20)", doc.Elements[1].GetAttr("_transform"));
             Assert.Equal("你好", doc.Elements[2].GetAttr("_text"));

@@ -117,7 +117,7 @@ public static class SvgSerializer
                 continue;
             }
 
-            if (attr.Name.LocalName == "editor-id")
+            if (attr.Name.LocalName == "data-editor-id")
             {
                 continue;
             }
