@@ -34,6 +34,9 @@ public static class ExportService
 
     static RenderTargetBitmap Render(FrameworkElement surface, int w, int h, bool transparent)
     {
+        // JPEG 没有透明通道：没有自己背景的画面先垫白底
+        if (!transparent && surface is Panel { Background: null } panel)
+            panel.Background = Brushes.White;
         surface.Measure(new Size(w, h));
         surface.Arrange(new Rect(0, 0, w, h));
         surface.UpdateLayout();
