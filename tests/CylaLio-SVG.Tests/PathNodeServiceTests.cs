@@ -41,6 +41,8 @@ public class PathNodeServiceTests
     [InlineData("M 0 0 C 5 5 10 5 15 0 L 30 0", 3, "M 0 0 L 30 0")]
     [InlineData("M 0 0 L 10 0 L 20 0", 0, "M 10 0 L 20 0")]
     [InlineData("M 0 0 L 10 0 20 0 L 30 0", 1, "M 0 0 L 20 0 L 30 0")]
+    [InlineData("m 5 5 l 10 0 l 0 10 l 5 5", 0, "M 15 5 L 15 15 L 20 20")]
+    [InlineData("m 5 5 l 10 0 l 0 10 l 5 5", 2, "M 5 5 L 15 5 L 20 20")]
     public void DeleteNode_LeavesValidPathData(string d, int node, string expected)
     {
         var path = Path(d);

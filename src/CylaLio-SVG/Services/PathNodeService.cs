@@ -129,7 +129,7 @@ public static class PathNodeService
         }
 
         if (best.dist > 20) return false;
-        var tokens = Tokenize(path.GetAttr("d", ""));
+        var tokens = Tokenize(RebuildFromNodes(nodes, path.GetAttr("d", "")));
         var ci = anchorIndices[best.idx].i;
         var anchorOrdinal = nodes.Take(ci).Count(n => n.Role == "anchor");
         InsertLineAfterAnchorOrdinal(tokens, anchorOrdinal, best.x, best.y);
@@ -142,7 +142,7 @@ public static class PathNodeService
         var nodes = ParseNodes(path).ToList();
         if (nodeIndex < 0 || nodeIndex >= nodes.Count) return false;
         if (nodes.Count(n => n.Role == "anchor") <= 2) return false;
-        var tokens = Tokenize(path.GetAttr("d", ""));
+        var tokens = Tokenize(RebuildFromNodes(nodes, path.GetAttr("d", "")));
         RemoveNodeFromTokens(tokens, nodeIndex, nodes);
         path.SetAttr("d", string.Join(" ", tokens).Trim());
         return true;
