@@ -29,4 +29,21 @@ public class ElementFactoryTests
         var circle = ElementFactory.Create("circle", 10, 20);
         Assert.Equal((50d, 60d, 40d), (circle.GetDouble("cx"), circle.GetDouble("cy"), circle.GetDouble("r")));
     }
+
+    [Fact]
+    public void Create_WritesPointsAndPathDataWithDotDecimalsUnderAnyCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("10.5,20.25 50.5,50.25 90.5,20.25 130.5,40.25", ElementFactory.Create("polyline", 10.5, 20.25).GetAttr("points"));
+            Assert.Equal("50.5,20.25 85.14,80.25 15.86,80.25", ElementFactory.Create("triangle", 10.5, 20.25).GetAttr("points"));
+            Assert.Equal("M 10.5 40.25 L 50.5 40.25 L 50.5 80.25 L 90.5 80.25", ElementFactory.Create("path", 10.5, 20.25).GetAttr("d"));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
 }

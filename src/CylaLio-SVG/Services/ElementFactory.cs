@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using CylaLio.Svg.Models;
+using static System.FormattableString;
 
 namespace CylaLio.Svg.Services;
 
@@ -99,7 +100,7 @@ public static class ElementFactory
     static SvgElementModel Polyline(double x, double y)
     {
         var m = new SvgElementModel { Type = "polyline", DisplayName = "折线" };
-        m.SetAttr("points", $"{x},{y} {x + 40},{y + 30} {x + 80},{y} {x + 120},{y + 20}");
+        m.SetAttr("points", Invariant($"{x},{y} {x + 40},{y + 30} {x + 80},{y} {x + 120},{y + 20}"));
         m.SetAttr("fill", "none"); m.SetAttr("stroke", "#333"); m.SetDouble("stroke-width", 2);
         return m;
     }
@@ -107,7 +108,7 @@ public static class ElementFactory
     static SvgElementModel Arc(double x, double y)
     {
         var m = new SvgElementModel { Type = "path", DisplayName = "弧线" };
-        m.SetAttr("d", $"M {x} {y + 40} A 40 40 0 0 1 {x + 40} {y}");
+        m.SetAttr("d", Invariant($"M {x} {y + 40} A 40 40 0 0 1 {x + 40} {y}"));
         m.SetAttr("fill", "none"); m.SetAttr("stroke", "#333"); m.SetDouble("stroke-width", 2);
         return m;
     }
@@ -120,7 +121,7 @@ public static class ElementFactory
         {
             double ang = 2 * System.Math.PI * i / sides - System.Math.PI / 2;
             double px = cx + r * System.Math.Cos(ang), py = cy + r * System.Math.Sin(ang);
-            pts.Add($"{px:0.##},{py:0.##}");
+            pts.Add(Invariant($"{px:0.##},{py:0.##}"));
         }
         var m = new SvgElementModel { Type = "polygon", DisplayName = sides == 3 ? "三角形" : "多边形" };
         m.SetAttr("points", string.Join(" ", pts));
@@ -136,7 +137,7 @@ public static class ElementFactory
         {
             int r = i % 2 == 0 ? (int)r1 : (int)r2;
             double ang = 2 * System.Math.PI * i / 10.0 - System.Math.PI / 2;
-            pts.Add($"{cx + r * System.Math.Cos(ang):0.##},{cy + r * System.Math.Sin(ang):0.##}");
+            pts.Add(Invariant($"{cx + r * System.Math.Cos(ang):0.##},{cy + r * System.Math.Sin(ang):0.##}"));
         }
         var m = new SvgElementModel { Type = "polygon", DisplayName = "星形" };
         m.SetAttr("points", string.Join(" ", pts));
@@ -155,7 +156,7 @@ public static class ElementFactory
     static SvgElementModel Diamond(double x, double y)
     {
         var m = new SvgElementModel { Type = "polygon", DisplayName = "菱形" };
-        m.SetAttr("points", $"{x + 40},{y} {x + 80},{y + 40} {x + 40},{y + 80} {x},{y + 40}");
+        m.SetAttr("points", Invariant($"{x + 40},{y} {x + 80},{y + 40} {x + 40},{y + 80} {x},{y + 40}"));
         m.SetAttr("fill", "#cce5ff"); m.SetAttr("stroke", "#333"); m.SetDouble("stroke-width", 1);
         return m;
     }
@@ -163,7 +164,7 @@ public static class ElementFactory
     static SvgElementModel PathS(double x, double y)
     {
         var m = new SvgElementModel { Type = "path", DisplayName = "路径" };
-        m.SetAttr("d", $"M {x} {y + 20} L {x + 40} {y + 20} L {x + 40} {y + 60} L {x + 80} {y + 60}");
+        m.SetAttr("d", Invariant($"M {x} {y + 20} L {x + 40} {y + 20} L {x + 40} {y + 60} L {x + 80} {y + 60}"));
         m.SetAttr("fill", "none"); m.SetAttr("stroke", "#333"); m.SetDouble("stroke-width", 2);
         return m;
     }
@@ -171,7 +172,7 @@ public static class ElementFactory
     static SvgElementModel Bezier(double x, double y)
     {
         var m = new SvgElementModel { Type = "path", DisplayName = "贝塞尔曲线" };
-        m.SetAttr("d", $"M {x} {y + 40} C {x + 30} {y}, {x + 70} {y + 80}, {x + 100} {y + 40}");
+        m.SetAttr("d", Invariant($"M {x} {y + 40} C {x + 30} {y}, {x + 70} {y + 80}, {x + 100} {y + 40}"));
         m.SetAttr("fill", "none"); m.SetAttr("stroke", "#333"); m.SetDouble("stroke-width", 2);
         return m;
     }
@@ -220,7 +221,7 @@ public static class ElementFactory
     static SvgElementModel Lens(double x, double y)
     {
         var m = new SvgElementModel { Type = "path", DisplayName = "透镜" };
-        m.SetAttr("d", $"M {x} {y + 10} Q {x + 30} {y + 50} {x} {y + 90} Q {x - 30} {y + 50} {x} {y + 10} Z");
+        m.SetAttr("d", Invariant($"M {x} {y + 10} Q {x + 30} {y + 50} {x} {y + 90} Q {x - 30} {y + 50} {x} {y + 10} Z"));
         m.SetAttr("fill", "#e0f0ff"); m.SetAttr("stroke", "#333"); m.SetDouble("stroke-width", 1.5);
         return m;
     }

@@ -120,7 +120,7 @@ public partial class SvgEditorCanvas : UserControl
                 var Cout = new System.Windows.Point(Cin.X + (Cin.X - _dragStart.X), Cin.Y + (Cin.Y - _dragStart.Y));
                 try
                 {
-                    var dd = $"M {A.X:0.##} {A.Y:0.##} C {_dragStart.X:0.##} {_dragStart.Y:0.##} {Cout.X:0.##} {Cout.Y:0.##} {Cin.X:0.##} {Cin.Y:0.##}";
+                    var dd = FormattableString.Invariant($"M {A.X:0.##} {A.Y:0.##} C {_dragStart.X:0.##} {_dragStart.Y:0.##} {Cout.X:0.##} {Cout.Y:0.##} {Cin.X:0.##} {Cin.Y:0.##}");
                     var p = new System.Windows.Shapes.Path
                     {
                         Data = System.Windows.Media.Geometry.Parse(dd),
