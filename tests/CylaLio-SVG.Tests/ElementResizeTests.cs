@@ -6,10 +6,10 @@ namespace CylaLio.Svg.Tests;
 
 public class ElementResizeTests
 {
-    static SvgElementModel Resize(SvgElementModel m, string handle, double dx, double dy)
+    static SvgElementModel Resize(SvgElementModel m, string handle, double dx, double dy, bool uniform = false)
     {
         var snapshot = m.Clone();
-        ElementResize.ApplyHandle(m, handle, snapshot, dx, dy);
+        ElementResize.ApplyHandle(m, handle, snapshot, dx, dy, uniform);
         return m;
     }
 
@@ -53,5 +53,20 @@ public class ElementResizeTests
     {
         var circle = Resize(ElementFactory.Create("circle", 0, 0), handle, dx, dy);
         Assert.Equal(45, circle.GetDouble("r"));
+    }
+
+    [Fact]
+    public void Circle_NorthEastDraggedInwardShrinks()
+    {
+        Assert.Equal(35, Resize(ElementFactory.Create("circle", 0, 0), "resize-ne", -10, 10).GetDouble("r"));
+    }
+
+    [Fact]
+    public void UniformCornerDrag_KeepsTheAspectRatio()
+    {
+        var rect = Resize(ElementFactory.Create("rect", 0, 0), "resize-se", 50, 0, uniform: true);
+        Assert.Equal((150d, 90d), (rect.GetDouble("width"), rect.GetDouble("height")));
+        var ellipse = Resize(ElementFactory.Create("ellipse", 0, 0), "resize-se", 20, 0, uniform: true);
+        Assert.Equal((60d, 36d), (ellipse.GetDouble("rx"), ellipse.GetDouble("ry")));
     }
 }

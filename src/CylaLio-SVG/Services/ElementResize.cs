@@ -61,7 +61,7 @@ public static class ElementResize
         {
             case "resize-se":
                 m.SetDouble("width", System.Math.Max(4, sw + dx));
-                m.SetDouble("height", System.Math.Max(4, sh + (uniform ? dx : dy)));
+                m.SetDouble("height", System.Math.Max(4, sh + (uniform ? dx * sh / sw : dy)));
                 break;
             case "resize-e":
                 m.SetDouble("width", System.Math.Max(4, sw + dx));
@@ -108,7 +108,7 @@ public static class ElementResize
             "resize-s" => dy,
             "resize-n" => -dy,
             "resize-nw" => -Math.Min(dx, dy),
-            _ => Math.Max(dx, dy)
+            _ => Math.Max(dx, -dy)
         };
         m.SetDouble("cx", cx); m.SetDouble("cy", cy);
         m.SetDouble("r", Math.Max(2, r + delta / 2.0));
@@ -139,7 +139,7 @@ public static class ElementResize
                 break;
             case "resize-se":
                 m.SetDouble("rx", System.Math.Max(2, rx + dx / 2));
-                m.SetDouble("ry", System.Math.Max(2, ry + (uniform ? dx : dy) / 2));
+                m.SetDouble("ry", System.Math.Max(2, ry + (uniform ? dx * ry / rx : dy) / 2));
                 break;
             default:
                 // 角控制柄：拖向外侧变大，对边不动（与 w / n 相同）
