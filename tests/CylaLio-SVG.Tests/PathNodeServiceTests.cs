@@ -61,15 +61,27 @@ public class PathNodeServiceTests
         Assert.Equal(expected, path.GetAttr("d"));
     }
 
-    [Fact]
-    public void InsertAfterCurveAnchor_GoesRightAfterTheCurve()
+    [Theory]
+    [InlineData("M 10 10 L 20 10 Z m 5 5 l 1 0", 16, 15)]
+    [InlineData("M 0 0 Q 5 5 10 0 l 10 0", 20, 0)]
+    [InlineData("M 0 0 a 5 5 0 0 1 10 0 l 10 0", 20, 0)]
+    public void ParseNodes_RelativeNodesFollowTheCurrentPointPastCloseAndCurves(string d, double x, double y)
+    {
+        var last = PathNodeService.ParseNodes(Path(d))[^1];
+        Assert.Equal((x, y), (last.X, last.Y));
+    }
+
+    [Theory]
+    [InlineData("M 0 0 C 5 5 10 5 15 0 L 30 0", "M 0 0 C 5 5 10 5 15 0 L 99 99 L 30 0")]
+    [InlineData("M 0 0 C 5 5 10 5 15 0 20 5 25 5 30 0", "M 0 0 C 5 5 10 5 15 0 L 99 99 C 20 5 25 5 30 0")]
+    public void InsertAfterCurveAnchor_GoesRightAfterTheCurve(string d, string expected)
     {
         // InsertAnchorNear 要 WPF 的 Point，这里直接调它插入时用的方法
         var insert = typeof(PathNodeService).GetMethod("InsertLineAfterAnchorOrdinal", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var tokens = "M 0 0 C 5 5 10 5 15 0 L 30 0".Split(' ').ToList();
+        var tokens = d.Split(' ').ToList();
 
         insert.Invoke(null, [tokens, 1, 99d, 99d]);
 
-        Assert.Equal("M 0 0 C 5 5 10 5 15 0 L 99 99 L 30 0", string.Join(" ", tokens));
+        Assert.Equal(expected, string.Join(" ", tokens));
     }
 }

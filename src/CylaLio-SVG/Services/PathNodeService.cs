@@ -29,6 +29,8 @@ public static class PathNodeService
             if (char.IsLetter(tokens[i][0]))
             {
                 cmd = tokens[i][0];
+                // 闭合后当前点回到子路径起点（后面紧跟相对 m 时也一样）
+                if (cmd is 'Z' or 'z') { cx = sx; cy = sy; }
                 i++;
                 ci++;
                 continue;
@@ -98,7 +100,15 @@ public static class PathNodeService
             }
             else
             {
-                i++;
+                // Q / S / T / A 不出结点，但当前点要移到该段终点
+                var n = C switch { 'Q' or 'S' => 4, 'T' => 2, 'A' => 7, _ => 1 };
+                if (n > 1 && i + n - 1 < tokens.Count)
+                {
+                    cx = Parse(tokens[i + n - 2], cx, rel);
+                    cy = Parse(tokens[i + n - 1], cy, rel);
+                }
+
+                i += n;
             }
         }
 
@@ -239,6 +249,9 @@ public static class PathNodeService
         tokens.Insert(insertAt, "L");
         tokens.Insert(insertAt + 1, F(x));
         tokens.Insert(insertAt + 2, F(y));
+        // 被打断的 H / V / C 后面还有数字时，给它们补回原命令字母（M、L 之后的数字本来就按 L 读）
+        if (insertAt + 3 < tokens.Count && !char.IsLetter(tokens[insertAt + 3][0]) && cmd is 'H' or 'V' or 'C')
+            tokens.Insert(insertAt + 3, cmd.Value.ToString());
     }
 
     static void RemoveNodeFromTokens(List<string> tokens, int nodeIndex, IReadOnlyList<Node> nodes)
