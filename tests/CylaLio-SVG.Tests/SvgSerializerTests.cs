@@ -64,4 +64,15 @@ public class SvgSerializerTests
 
         Assert.Throws<InvalidOperationException>(() => SvgSerializer.Parse("<html/>"));
     }
+
+    [Fact]
+    public void Parse_KeepsTheOwnTransformOfAnElementSavedWithEditorRotation()
+    {
+        var doc = SvgSerializer.Parse("""
+            <svg><rect transform="translate(10,20) rotate(30 5 5)" data-rot="30" data-transform="translate(10,20)"/></svg>
+            """);
+        var rect = Assert.Single(doc.Elements);
+        Assert.Equal(("translate(10,20)", 30d), (rect.GetAttr("_transform"), rect.GetDouble("_rot")));
+        Assert.DoesNotContain(rect.Attributes.Keys, k => k is "transform" or "data-transform");
+    }
 }

@@ -250,6 +250,8 @@ public static class SvgSerializer
         if (!string.IsNullOrWhiteSpace(baseTransform))
         {
             parts.Add(baseTransform);
+            // 下面会接上编辑器的旋转/缩放；读回时按这份原有 transform 还原
+            el.SetAttributeValue("data-transform", baseTransform);
         }
 
         var rot = m.GetDouble("_rot", 0);
@@ -336,8 +338,8 @@ public static class SvgSerializer
             }
         }
 
-        var tf = m.GetAttr("transform", "");
-        if (!hadDataHelpers && !string.IsNullOrWhiteSpace(tf))
+        var tf = m.GetAttr("data-transform", hadDataHelpers ? "" : m.GetAttr("transform", ""));
+        if (!string.IsNullOrWhiteSpace(tf))
         {
             m.SetAttr("_transform", tf);
         }
@@ -347,6 +349,7 @@ public static class SvgSerializer
         m.Attributes.Remove("data-sx");
         m.Attributes.Remove("data-sy");
         m.Attributes.Remove("data-rot");
+        m.Attributes.Remove("data-transform");
         m.Attributes.Remove("transform");
     }
 
