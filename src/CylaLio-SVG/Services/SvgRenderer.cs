@@ -57,7 +57,9 @@ namespace CylaLio.Svg.Services
             if (string.IsNullOrWhiteSpace(raw)) return;
             var mat = SvgTransform.Parse(raw);
             if (mat.IsIdentity) return;
-            v.RenderTransform = new MatrixTransform(mat);
+            // 路径自己的缩放/偏移（ApplyPathTransform）已在 RenderTransform 里：保留它，transform 接在后面
+            if (v.RenderTransform is TransformGroup group) group.Children.Add(new MatrixTransform(mat));
+            else v.RenderTransform = new MatrixTransform(mat);
         }
 
         /// <summary>Applies the degree-formatted _rot rotation about the element's visual center (independent of _transform/_opacity).</summary>
@@ -173,7 +175,9 @@ namespace CylaLio.Svg.Services
 
         private static System.Windows.Shapes.Path CreatePath(SvgElementModel m)
         {
-            var geo = Geometry.Parse(m.GetAttr("d", "M0,0"));
+            Geometry geo;
+            try { geo = Geometry.Parse(m.GetAttr("d", "M0,0")); }
+            catch { geo = Geometry.Empty; } // 读不懂的 d：画成空路径，不中断整张画布
             var p = new System.Windows.Shapes.Path { Data = geo };
             p.Stroke = ParseBrush(m.GetAttr("stroke", "#000"));
             p.StrokeThickness = m.GetDouble("stroke-width", 1);
@@ -395,6 +399,14 @@ namespace CylaLio.Svg.Services
                     model.SetDouble("y1", l.Y1);
                     model.SetDouble("x2", l.X2);
                     model.SetDouble("y2", l.Y2);
+                    break;
+                case Canvas { Children: [Rectangle hit, ..] } host when model.Type == "text":
+                    // 文字画成 Canvas 宿主（见 CreateText）：由命中矩形的位置反推锚点 x 和基线 y
+                    var (_, _, baseline) = MeasureText(model.GetAttr("_text", "文字"), model.GetDouble("font-size", 16),
+                        model.GetAttr("font-family", "SimSun"), model.GetAttr("font-weight", ""));
+                    double left = Canvas.GetLeft(host), top = Canvas.GetTop(host);
+                    model.SetDouble("x", (double.IsNaN(left) ? 0 : left) + Canvas.GetLeft(hit) + AnchorOffset(model.GetAttr("text-anchor", ""), hit.Width));
+                    model.SetDouble("y", (double.IsNaN(top) ? 0 : top) + Canvas.GetTop(hit) + baseline);
                     break;
                 case TextBlock tb:
                     model.SetDouble("x", Canvas.GetLeft(tb));

@@ -566,7 +566,9 @@ public partial class SvgEditorCanvas : UserControl
     private static Matrix PathDisplayMatrix(SvgElementModel path)
     {
         var m = Matrix.Identity;
-        var b = Geometry.Parse(path.GetAttr("d", "M0,0")).Bounds;
+        Rect b;
+        try { b = Geometry.Parse(path.GetAttr("d", "M0,0")).Bounds; }
+        catch { return m; } // 读不懂的 d：和空路径一样不变换
         if (b.IsEmpty) return m;
         m.ScaleAt(path.GetDouble("_sx", 1), path.GetDouble("_sy", 1), b.X, b.Y);
         m.Translate(path.GetDouble("_ox", 0), path.GetDouble("_oy", 0));
