@@ -37,9 +37,11 @@ public static class GuideService
 
         var tick = Brushes.DimGray;
 
-        for (double d = 0; d <= length / zoom + interval; d += interval)
+        // 滚动过的整格数也算进刻度值：d 是文档坐标
+        double start = Math.Floor(offsetPx / (interval * zoom)) * interval;
+        for (double d = start; d <= start + length / zoom + interval; d += interval)
         {
-            double px = d * zoom - (offsetPx % (interval * zoom));
+            double px = d * zoom - offsetPx;
             if (px < -1 || px > (horizontal ? length : length) + 1) continue;
 
             bool major = Math.Abs(d % majorEvery) < 0.01;
