@@ -843,7 +843,8 @@ public partial class SvgEditorCanvas : UserControl
         return false;
     }
 
-    private Dictionary<string, SvgElementModel> SnapshotSelection()
+    /// <summary>选中元素按 id 的副本，作撤销/重做历史的前后状态。</summary>
+    public Dictionary<string, SvgElementModel> SnapshotSelection()
     {
         var snap = new Dictionary<string, SvgElementModel>();
         if (_doc == null) return snap;
