@@ -74,11 +74,11 @@ public partial class SvgEditorCanvas : UserControl
         {
             var p = new System.Windows.Shapes.Path
             {
-                Data = System.Windows.Media.Geometry.Parse(d),
-                Stroke = System.Windows.Media.Brushes.MediumSeaGreen,
+                Data = Geometry.Parse(d),
+                Stroke = Brushes.MediumSeaGreen,
                 StrokeThickness = 2,
-                Fill = System.Windows.Media.Brushes.Transparent,
-                StrokeDashArray = new System.Windows.Media.DoubleCollection { 4, 2 }
+                Fill = Brushes.Transparent,
+                StrokeDashArray = new DoubleCollection { 4, 2 }
             };
             PenPreviewCanvas.Children.Add(p);
         }
@@ -87,13 +87,13 @@ public partial class SvgEditorCanvas : UserControl
         // 锚点高亮
         foreach (var a in _pen.Anchors)
         {
-            var e = new System.Windows.Shapes.Ellipse
+            var e = new Ellipse
             {
                 Width = 6, Height = 6,
-                Fill = System.Windows.Media.Brushes.MediumSeaGreen
+                Fill = Brushes.MediumSeaGreen
             };
-            System.Windows.Controls.Canvas.SetLeft(e, a.X - 3);
-            System.Windows.Controls.Canvas.SetTop(e, a.Y - 3);
+            Canvas.SetLeft(e, a.X - 3);
+            Canvas.SetTop(e, a.Y - 3);
             PenPreviewCanvas.Children.Add(e);
         }
 
@@ -101,33 +101,33 @@ public partial class SvgEditorCanvas : UserControl
         if (_penDragging && _pen.IsActive)
         {
             var anchor = _pen.Anchors[^1];
-            var A = new System.Windows.Point(anchor.X, anchor.Y);
+            var A = new Point(anchor.X, anchor.Y);
             var Cin = _penRubber;
             var drag = Cin - _dragStart;
             // 如果位移太小，退化为虚线直线
             if (drag.Length < 4)
             {
-                PenPreviewCanvas.Children.Add(new System.Windows.Shapes.Line
+                PenPreviewCanvas.Children.Add(new Line
                 {
                     X1 = A.X, Y1 = A.Y, X2 = Cin.X, Y2 = Cin.Y,
-                    Stroke = System.Windows.Media.Brushes.MediumSeaGreen,
+                    Stroke = Brushes.MediumSeaGreen,
                     StrokeThickness = 1.5,
-                    StrokeDashArray = new System.Windows.Media.DoubleCollection { 2, 2 }
+                    StrokeDashArray = new DoubleCollection { 2, 2 }
                 });
             }
             else
             {
-                var Cout = new System.Windows.Point(Cin.X + (Cin.X - _dragStart.X), Cin.Y + (Cin.Y - _dragStart.Y));
+                var Cout = new Point(Cin.X + (Cin.X - _dragStart.X), Cin.Y + (Cin.Y - _dragStart.Y));
                 try
                 {
                     var dd = FormattableString.Invariant($"M {A.X:0.##} {A.Y:0.##} C {_dragStart.X:0.##} {_dragStart.Y:0.##} {Cout.X:0.##} {Cout.Y:0.##} {Cin.X:0.##} {Cin.Y:0.##}");
                     var p = new System.Windows.Shapes.Path
                     {
-                        Data = System.Windows.Media.Geometry.Parse(dd),
-                        Stroke = System.Windows.Media.Brushes.MediumSeaGreen,
+                        Data = Geometry.Parse(dd),
+                        Stroke = Brushes.MediumSeaGreen,
                         StrokeThickness = 1.5,
-                        StrokeDashArray = new System.Windows.Media.DoubleCollection { 2, 2 },
-                        Fill = System.Windows.Media.Brushes.Transparent
+                        StrokeDashArray = new DoubleCollection { 2, 2 },
+                        Fill = Brushes.Transparent
                     };
                     PenPreviewCanvas.Children.Add(p);
                 }
@@ -136,7 +136,7 @@ public partial class SvgEditorCanvas : UserControl
         }
     }
 
-    private void HandlePenMouseDown(System.Windows.Point pos, MouseButtonEventArgs e)
+    private void HandlePenMouseDown(Point pos, MouseButtonEventArgs e)
     {
         pos = SnapPoint(pos); _lastDocPos = pos; _penRubber = pos;
         if (_pen.IsActive && _pen.IsNearStart(pos, 12))
@@ -153,7 +153,7 @@ public partial class SvgEditorCanvas : UserControl
         }
         else
         {
-            _penDragAnchor = new System.Windows.Point(_pen.Anchors[^1].X, _pen.Anchors[^1].Y);
+            _penDragAnchor = new Point(_pen.Anchors[^1].X, _pen.Anchors[^1].Y);
             _penDragging = true;
         }
         _dragStart = pos;
@@ -163,7 +163,7 @@ public partial class SvgEditorCanvas : UserControl
         e.Handled = true;
     }
 
-    private void HandlePenMouseUp(System.Windows.Point pos)
+    private void HandlePenMouseUp(Point pos)
     {
         if (!_penDragging || _doc == null) return;
         pos = SnapPoint(pos);
@@ -175,9 +175,9 @@ public partial class SvgEditorCanvas : UserControl
         else if (drag.Length >= 4)
         {
             // 拖出贝塞尔控制曲线
-            var A = new System.Windows.Point(_pen.Anchors[^1].X, _pen.Anchors[^1].Y);
+            var A = new Point(_pen.Anchors[^1].X, _pen.Anchors[^1].Y);
             var Cin = pos;
-            var Cout = new System.Windows.Point(Cin.X + (Cin.X - _dragStart.X), Cin.Y + (Cin.Y - _dragStart.Y));
+            var Cout = new Point(Cin.X + (Cin.X - _dragStart.X), Cin.Y + (Cin.Y - _dragStart.Y));
             _pen.CurveTo(_dragStart, Cin, Cout);
         }
         else if (_pen.Anchors.Count >= 1)
@@ -311,15 +311,15 @@ public partial class SvgEditorCanvas : UserControl
     {
         if (_doc == null) return;
         OverlayCanvas.Children.Clear();
-        var line = new System.Windows.Shapes.Line
+        var line = new Line
         {
             X1 = vertical ? pos : 0,
             Y1 = vertical ? 0 : pos,
             X2 = vertical ? pos : _doc!.Width,
             Y2 = vertical ? _doc!.Height : pos,
-            Stroke = System.Windows.Media.Brushes.Cyan,
+            Stroke = Brushes.Cyan,
             StrokeThickness = 1,
-            StrokeDashArray = new System.Windows.Media.DoubleCollection { 3, 2 }
+            StrokeDashArray = new DoubleCollection { 3, 2 }
         };
         OverlayCanvas.Children.Add(line);
     }
@@ -696,7 +696,7 @@ public partial class SvgEditorCanvas : UserControl
             if (mode == "rotate" && _selection.Count == 1)
             {
                 var u = ElementBounds.GetUnrotatedBounds(ElementBounds.FindById(_doc, _selection.First())!);
-                _rotateCenter = new System.Windows.Point(u.X + u.Width/2, u.Y + u.Height/2);
+                _rotateCenter = new Point(u.X + u.Width/2, u.Y + u.Height/2);
                 _rotateStartAngle = Math.Atan2(pos.Y - _rotateCenter.Y, pos.X - _rotateCenter.X) * 180 / Math.PI;
             }
             DocCanvas.CaptureMouse();
@@ -1098,7 +1098,7 @@ public partial class SvgEditorCanvas : UserControl
         string? fontWeight = textEl.GetAttr("font-weight", "");
 
         InlineTextEdit.Text = textEl.GetAttr("_text", "文字");
-        InlineTextEdit.FontFamily = new System.Windows.Media.FontFamily(fontFamily);
+        InlineTextEdit.FontFamily = new FontFamily(fontFamily);
         InlineTextEdit.FontSize = fontSize;
         var (tw, _, th) = SvgRenderer.MeasureText(InlineTextEdit.Text, fontSize, fontFamily, fontWeight);
         InlineTextEdit.Width = Math.Max(60, tw + fontSize);
