@@ -105,7 +105,7 @@ public partial class SvgEditorCanvas : UserControl
             var Cin = _penRubber;
             var drag = Cin - _dragStart;
             // 如果位移太小，退化为虚线直线
-            if (drag.Length < 4)
+            if (drag.Length < DragThreshold)
             {
                 PenPreviewCanvas.Children.Add(new Line
                 {
@@ -168,14 +168,13 @@ public partial class SvgEditorCanvas : UserControl
         if (!_penDragging || _doc == null) return;
         pos = SnapPoint(pos);
         var drag = pos - _dragStart;
-        if (_pen.Anchors.Count == 1 && drag.Length < 4)
+        if (_pen.Anchors.Count == 1 && drag.Length < DragThreshold)
         {
             // 起点单击且位移很小：不添加线段
         }
-        else if (drag.Length >= 4)
+        else if (drag.Length >= DragThreshold)
         {
             // 拖出贝塞尔控制曲线
-            var A = new Point(_pen.Anchors[^1].X, _pen.Anchors[^1].Y);
             var Cin = pos;
             var Cout = new Point(Cin.X + (Cin.X - _dragStart.X), Cin.Y + (Cin.Y - _dragStart.Y));
             _pen.CurveTo(_dragStart, Cin, Cout);
@@ -339,7 +338,7 @@ public partial class SvgEditorCanvas : UserControl
         Refresh(redrawBackground: true);
     }
 
-    /// <summary>在鼠标附近给当前 path 选中元素插入一个节点（设计里的"锚点插入"）。</summary>
+    /// <summary>在鼠标附近给当前 path 选中元素插入一个节点。</summary>
     public void AddPathNodeAtCursor()
     {
         if (_doc == null || _selection.Count != 1) return;
