@@ -119,8 +119,8 @@ public static class ElementFactory
         double cx = x + r, cy = y + r;
         for (int i = 0; i < sides; i++)
         {
-            double ang = 2 * System.Math.PI * i / sides - System.Math.PI / 2;
-            double px = cx + r * System.Math.Cos(ang), py = cy + r * System.Math.Sin(ang);
+            double ang = 2 * Math.PI * i / sides - Math.PI / 2;
+            double px = cx + r * Math.Cos(ang), py = cy + r * Math.Sin(ang);
             pts.Add(Invariant($"{px:0.##},{py:0.##}"));
         }
         var m = new SvgElementModel { Type = "polygon", DisplayName = sides == 3 ? "三角形" : "多边形" };
@@ -136,8 +136,8 @@ public static class ElementFactory
         for (int i = 0; i < 10; i++)
         {
             int r = i % 2 == 0 ? (int)r1 : (int)r2;
-            double ang = 2 * System.Math.PI * i / 10.0 - System.Math.PI / 2;
-            pts.Add(Invariant($"{cx + r * System.Math.Cos(ang):0.##},{cy + r * System.Math.Sin(ang):0.##}"));
+            double ang = 2 * Math.PI * i / 10.0 - Math.PI / 2;
+            pts.Add(Invariant($"{cx + r * Math.Cos(ang):0.##},{cy + r * Math.Sin(ang):0.##}"));
         }
         var m = new SvgElementModel { Type = "polygon", DisplayName = "星形" };
         m.SetAttr("points", string.Join(" ", pts));

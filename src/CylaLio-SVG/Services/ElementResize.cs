@@ -60,38 +60,38 @@ public static class ElementResize
         switch (handle)
         {
             case "resize-se":
-                m.SetDouble("width", System.Math.Max(4, sw + dx));
-                m.SetDouble("height", System.Math.Max(4, sh + (uniform ? dx * sh / sw : dy)));
+                m.SetDouble("width", Math.Max(4, sw + dx));
+                m.SetDouble("height", Math.Max(4, sh + (uniform ? dx * sh / sw : dy)));
                 break;
             case "resize-e":
-                m.SetDouble("width", System.Math.Max(4, sw + dx));
+                m.SetDouble("width", Math.Max(4, sw + dx));
                 break;
             case "resize-s":
-                m.SetDouble("height", System.Math.Max(4, sh + dy));
+                m.SetDouble("height", Math.Max(4, sh + dy));
                 break;
             case "resize-sw":
                 m.SetDouble("x", sx + dx);
-                m.SetDouble("width", System.Math.Max(4, sw - dx));
-                m.SetDouble("height", System.Math.Max(4, sh + dy));
+                m.SetDouble("width", Math.Max(4, sw - dx));
+                m.SetDouble("height", Math.Max(4, sh + dy));
                 break;
             case "resize-w":
                 m.SetDouble("x", sx + dx);
-                m.SetDouble("width", System.Math.Max(4, sw - dx));
+                m.SetDouble("width", Math.Max(4, sw - dx));
                 break;
             case "resize-n":
                 m.SetDouble("y", sy + dy);
-                m.SetDouble("height", System.Math.Max(4, sh - dy));
+                m.SetDouble("height", Math.Max(4, sh - dy));
                 break;
             case "resize-ne":
                 m.SetDouble("y", sy + dy);
-                m.SetDouble("width", System.Math.Max(4, sw + dx));
-                m.SetDouble("height", System.Math.Max(4, sh - dy));
+                m.SetDouble("width", Math.Max(4, sw + dx));
+                m.SetDouble("height", Math.Max(4, sh - dy));
                 break;
             case "resize-nw":
                 m.SetDouble("x", sx + dx);
                 m.SetDouble("y", sy + dy);
-                m.SetDouble("width", System.Math.Max(4, sw - dx));
-                m.SetDouble("height", System.Math.Max(4, sh - dy));
+                m.SetDouble("width", Math.Max(4, sw - dx));
+                m.SetDouble("height", Math.Max(4, sh - dy));
                 break;
         }
     }
@@ -124,28 +124,28 @@ public static class ElementResize
         switch (handle)
         {
             case "resize-e":
-                m.SetDouble("rx", System.Math.Max(2, rx + dx / 2));
+                m.SetDouble("rx", Math.Max(2, rx + dx / 2));
                 break;
             case "resize-w":
-                m.SetDouble("rx", System.Math.Max(2, rx - dx / 2));
+                m.SetDouble("rx", Math.Max(2, rx - dx / 2));
                 m.SetDouble("cx", cx + dx / 2);
                 break;
             case "resize-s":
-                m.SetDouble("ry", System.Math.Max(2, ry + dy / 2));
+                m.SetDouble("ry", Math.Max(2, ry + dy / 2));
                 break;
             case "resize-n":
-                m.SetDouble("ry", System.Math.Max(2, ry - dy / 2));
+                m.SetDouble("ry", Math.Max(2, ry - dy / 2));
                 m.SetDouble("cy", cy + dy / 2);
                 break;
             case "resize-se":
-                m.SetDouble("rx", System.Math.Max(2, rx + dx / 2));
-                m.SetDouble("ry", System.Math.Max(2, ry + (uniform ? dx * ry / rx : dy) / 2));
+                m.SetDouble("rx", Math.Max(2, rx + dx / 2));
+                m.SetDouble("ry", Math.Max(2, ry + (uniform ? dx * ry / rx : dy) / 2));
                 break;
             default:
                 // 角控制柄：拖向外侧变大，对边不动（与 w / n 相同）
                 bool west = handle.EndsWith('w'), north = handle.StartsWith("resize-n");
-                m.SetDouble("rx", System.Math.Max(2, rx + (west ? -dx : dx) / 2));
-                m.SetDouble("ry", System.Math.Max(2, ry + (north ? -dy : dy) / 2));
+                m.SetDouble("rx", Math.Max(2, rx + (west ? -dx : dx) / 2));
+                m.SetDouble("ry", Math.Max(2, ry + (north ? -dy : dy) / 2));
                 if (west) m.SetDouble("cx", cx + dx / 2);
                 if (north) m.SetDouble("cy", cy + dy / 2);
                 break;
@@ -190,7 +190,7 @@ public static class ElementResize
         double fs = snap.GetDouble("font-size", 16);
         if (handle == "resize-se" || handle == "resize-e" || handle == "resize-s")
         {
-            m.SetDouble("font-size", System.Math.Max(1, fs + System.Math.Max(dx, dy) * 0.15));
+            m.SetDouble("font-size", Math.Max(1, fs + Math.Max(dx, dy) * 0.15));
         }
         else
         {
@@ -212,22 +212,22 @@ public static class ElementResize
         var newBounds = handle switch
         {
             "resize-se" => new System.Windows.Rect(bounds.X, bounds.Y,
-                System.Math.Max(4, bounds.Width + dx), System.Math.Max(4, bounds.Height + dy)),
+                Math.Max(4, bounds.Width + dx), Math.Max(4, bounds.Height + dy)),
             "resize-e" => new System.Windows.Rect(bounds.X, bounds.Y,
-                System.Math.Max(4, bounds.Width + dx), bounds.Height),
+                Math.Max(4, bounds.Width + dx), bounds.Height),
             "resize-s" => new System.Windows.Rect(bounds.X, bounds.Y,
-                bounds.Width, System.Math.Max(4, bounds.Height + dy)),
+                bounds.Width, Math.Max(4, bounds.Height + dy)),
             // 被拖的边跟随指针，对边不动（与 ScalePath 相同）
             _ => new System.Windows.Rect(west ? bounds.X + dx : bounds.X, north ? bounds.Y + dy : bounds.Y,
-                System.Math.Max(4, bounds.Width + (west ? -dx : handle == "resize-ne" ? dx : 0)),
-                System.Math.Max(4, bounds.Height + (north ? -dy : handle == "resize-sw" ? dy : 0)))
+                Math.Max(4, bounds.Width + (west ? -dx : handle == "resize-ne" ? dx : 0)),
+                Math.Max(4, bounds.Height + (north ? -dy : handle == "resize-sw" ? dy : 0)))
         };
 
         if (bounds.Width < 0.01 || bounds.Height < 0.01) return;
         double scaleX = newBounds.Width / bounds.Width;
         double scaleY = newBounds.Height / bounds.Height;
 
-        var scaled = new System.Collections.Generic.List<string>();
+        var scaled = new List<string>();
         foreach (var p in pts.Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {
             var coords = p.Split(',');

@@ -497,7 +497,7 @@ public sealed class PenToolSession
     public string BuildPath(bool close)
     {
         if (_anchors.Count == 0) return "";
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.Append(CultureInfo.InvariantCulture, $"M {_anchors[0].X:0.##} {_anchors[0].Y:0.##} ");
         for (var i = 1; i < _anchors.Count; i++)
         {
