@@ -135,7 +135,7 @@ public static class ElementFactory
         var pts = new List<string>();
         for (int i = 0; i < 10; i++)
         {
-            int r = i % 2 == 0 ? (int)r1 : (int)r2;
+            double r = i % 2 == 0 ? r1 : r2;
             double ang = 2 * Math.PI * i / 10.0 - Math.PI / 2;
             pts.Add(Invariant($"{cx + r * Math.Cos(ang):0.##},{cy + r * Math.Sin(ang):0.##}"));
         }
