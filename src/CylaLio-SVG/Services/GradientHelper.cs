@@ -47,7 +47,7 @@ public static class GradientHelper
                 MappingMode = BrushMappingMode.Absolute
             };
         }
-        return SvgRenderer.ParseBrushPublic(m.GetAttr("fill", "none"));
+        return SvgRenderer.ParseBrush(m.GetAttr("fill", "none"));
     }
 
     /// <summary>Writes id="grad-xxx" gradient defs and sets fill="url(#id)" on element.</summary>

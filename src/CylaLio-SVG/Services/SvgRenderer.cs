@@ -72,9 +72,9 @@ namespace CylaLio.Svg.Services
             double cx = rectangle.X + rectangle.Width / 2.0;
             double cy = rectangle.Y + rectangle.Height / 2.0;
             // Rotate at the element-center pivot (SVG rotate(deg cx cy)), relative to the element's canvas position.
-            double left = System.Windows.Controls.Canvas.GetLeft(v);
+            double left = Canvas.GetLeft(v);
             if (double.IsNaN(left)) left = 0;
-            double top = System.Windows.Controls.Canvas.GetTop(v);
+            double top = Canvas.GetTop(v);
             if (double.IsNaN(top)) top = 0;
             var rotateTransform = new RotateTransform(rot, cx - left, cy - top);
             // Compose: keep the existing model transform; rotation appended last.
@@ -350,16 +350,11 @@ namespace CylaLio.Svg.Services
             return pc;
         }
 
-        private static Brush ParseBrush(string s)
-        {
-            return ParseBrushPublic(s);
-        }
-
         /// <summary>
         /// Parses an SVG paint value into a brush. "none"/empty string gives invisible Brushes.Transparent;
         /// unparsable values give Brushes.Black.
         /// </summary>
-        public static Brush ParseBrushPublic(string s)
+        public static Brush ParseBrush(string s)
         {
             if (string.IsNullOrWhiteSpace(s) ||
                 s.Equals("none", StringComparison.OrdinalIgnoreCase))
