@@ -42,7 +42,7 @@ public static class GuideService
         for (double d = start; d <= start + length / zoom + interval; d += interval)
         {
             double px = d * zoom - offsetPx;
-            if (px < -1 || px > (horizontal ? length : length) + 1) continue;
+            if (px < -1 || px > length + 1) continue;
 
             bool major = Math.Abs(d % majorEvery) < 0.01;
 
