@@ -140,8 +140,8 @@ public static class PathNodeService
 
         if (best.dist > 20) return false;
         var tokens = Tokenize(RebuildFromNodes(nodes, path.GetAttr("d", "")));
-        var ci = anchorIndices[best.idx].i;
-        var anchorOrdinal = nodes.Take(ci).Count(n => n.Role == "anchor");
+        var nodeIndex = anchorIndices[best.idx].i;
+        var anchorOrdinal = nodes.Take(nodeIndex).Count(n => n.Role == "anchor");
         InsertLineAfterAnchorOrdinal(tokens, anchorOrdinal, best.x, best.y);
         path.SetAttr("d", string.Join(" ", tokens).Trim());
         return true;

@@ -284,10 +284,10 @@ public static class SvgSerializer
                     raw = new Rect(0, 0, 1, 1);
                 }
 
-                var midX = ox + raw.X;
-                var midY = oy + raw.Y;
+                var left = ox + raw.X;
+                var top = oy + raw.Y;
 
-                parts.Add($"translate({F(midX)},{F(midY)}) scale({F(sx)},{F(sy)}) translate({F(-raw.X)},{F(-raw.Y)})");
+                parts.Add($"translate({F(left)},{F(top)}) scale({F(sx)},{F(sy)}) translate({F(-raw.X)},{F(-raw.Y)})");
 
                 el.SetAttributeValue("data-ox", F(ox));
                 el.SetAttributeValue("data-oy", F(oy));
