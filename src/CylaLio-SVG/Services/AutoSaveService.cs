@@ -36,7 +36,7 @@ namespace CylaLio.Svg.Services
             {
                 var dto = JsonSerializer.Deserialize<DraftDto>(File.ReadAllText(path));
                 if (dto == null) return null;
-                var doc = new SvgDocumentModel
+                return new SvgDocumentModel
                 {
                     Width = dto.Width,
                     Height = dto.Height,
@@ -49,7 +49,6 @@ namespace CylaLio.Svg.Services
                         : new(),
                     ShowRulers = dto.ShowRulers
                 };
-                return doc;
             }
             catch { return null; }
         }

@@ -138,8 +138,7 @@ namespace CylaLio.Svg.Services
                 }
                 if (fig.IsClosed) sb.Append("Z ");
             }
-            var res = sb.ToString().Trim();
-            return res;
+            return sb.ToString().Trim();
         }
     }
 }

@@ -39,9 +39,6 @@ public static class FilterHelper
         if (HasBlur(m))
         {
             var blur = new BlurEffect { Radius = m.GetDouble("_blur", 2) };
-            effect = effect != null
-                ? new BlurEffect { Radius = m.GetDouble("_blur", 2) }
-                : blur;
 
             if (HasShadow(m))
             {
