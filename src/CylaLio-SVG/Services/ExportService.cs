@@ -34,9 +34,10 @@ public static class ExportService
 
     static RenderTargetBitmap Render(FrameworkElement surface, int w, int h, bool transparent)
     {
-        // JPEG 没有透明通道：没有自己背景的画面先垫白底
+        // JPEG 没有透明通道：没有自己背景的画面先垫白底，渲染完再撤掉
+        Panel? whitened = null;
         if (!transparent && surface is Panel { Background: null } panel)
-            panel.Background = Brushes.White;
+            (whitened = panel).Background = Brushes.White;
         surface.Measure(new Size(w, h));
         surface.Arrange(new Rect(0, 0, w, h));
         surface.UpdateLayout();
@@ -44,6 +45,7 @@ public static class ExportService
         var dpiY = 96.0 * (h / Math.Max(1, surface.ActualHeight));
         var rtb = new RenderTargetBitmap(w, h, dpiX, dpiY, PixelFormats.Pbgra32);
         rtb.Render(surface);
+        if (whitened != null) whitened.Background = null;
         rtb.Freeze();
         return rtb;
     }
