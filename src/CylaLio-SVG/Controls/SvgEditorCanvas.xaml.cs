@@ -1050,6 +1050,8 @@ public partial class SvgEditorCanvas : UserControl
                 foreach (SvgElementModel el in ElementBounds.FlattenAll(_doc))
                 {
                     Rect b = ElementBounds.GetBounds(el);
+                    Matrix anc = ElementBounds.GetAncestorTransform(_doc, el.Id);
+                    if (!anc.IsIdentity && !b.IsEmpty) b = Rect.Transform(b, anc);
                     if (boxRect.IntersectsWith(b)) _selection.Add(el.Id);
                 }
             }
