@@ -109,7 +109,12 @@ public partial class ColorPickerPanel : UserControl
     {
         var text = HexBox.Text.Trim();
         if (text == "none" || text.StartsWith('#'))
+        {
+            // 解析不了的颜色不采用，框里恢复当前颜色
+            try { if (text != "none") ColorConverter.ConvertFromString(text); }
+            catch { HexBox.Text = _current; return; }
             SetColor(text, true);
+        }
     }
 
     private void RgbSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
