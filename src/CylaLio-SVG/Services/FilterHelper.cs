@@ -40,15 +40,10 @@ public static class FilterHelper
         {
             var blur = new BlurEffect { Radius = m.GetDouble("_blur", 2) };
 
+            // 一个元素只能挂一个 Effect：阴影和模糊都开时，预览显示按用户设置算好的阴影
             if (HasShadow(m))
             {
-                el.Effect = new DropShadowEffect
-                {
-                    Color = ParseColor(m.GetAttr("_shadowColor", "#66000000")),
-                    BlurRadius = m.GetDouble("_shadowBlur", 4),
-                    ShadowDepth = 2,
-                    Opacity = 0.5
-                };
+                el.Effect = effect;
                 return;
             }
 
