@@ -32,7 +32,8 @@ public static class FilterHelper
                 BlurRadius = m.GetDouble("_shadowBlur", 4),
                 ShadowDepth = Math.Sqrt(m.GetDouble("_shadowDx", 2) * m.GetDouble("_shadowDx", 2) +
                                         m.GetDouble("_shadowDy", 2) * m.GetDouble("_shadowDy", 2)),
-                Direction = Math.Atan2(m.GetDouble("_shadowDy", 2), m.GetDouble("_shadowDx", 2)) * 180 / Math.PI
+                // WPF 的角度逆时针、向上为正；SVG 的 dy 向下为正
+                Direction = Math.Atan2(-m.GetDouble("_shadowDy", 2), m.GetDouble("_shadowDx", 2)) * 180 / Math.PI
             };
         }
 
