@@ -33,6 +33,20 @@ public class DefsTests
     }
 
     [Fact]
+    public void RadialGradientWithDefaultColours_SavesTheSameFirstColourInDefsAndData()
+    {
+        var m = ElementFactory.Create("rect", 0, 0);
+        m.SetAttr("_fillMode", "radial");
+        var defs = new XElement(Svg + "defs");
+        var saved = new XElement(Svg + "rect");
+
+        GradientHelper.EmitGradientDefs(defs, m);
+        GradientHelper.EmitDataAttributes(saved, m);
+
+        Assert.Equal(defs.Descendants(Svg + "stop").First().Attribute("stop-color")!.Value, saved.Attribute("data-grad-c1")!.Value);
+    }
+
+    [Fact]
     public void SolidFill_WritesNoGradient()
     {
         var m = ElementFactory.Create("rect", 0, 0);

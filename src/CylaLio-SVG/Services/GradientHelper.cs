@@ -92,7 +92,7 @@ public static class GradientHelper
         var mode = FillMode(m);
         if (mode == "solid") return;
         el.SetAttributeValue("data-fill-mode", mode);
-        el.SetAttributeValue("data-grad-c1", m.GetAttr("_gradC1", "#cce5ff"));
+        el.SetAttributeValue("data-grad-c1", m.GetAttr("_gradC1", mode == "radial" ? "#ffffff" : "#cce5ff"));
         el.SetAttributeValue("data-grad-c2", m.GetAttr("_gradC2", "#0066cc"));
         if (mode == "linear")
             el.SetAttributeValue("data-grad-angle", m.GetDouble("_gradAngle", 0).ToString(System.Globalization.CultureInfo.InvariantCulture));
