@@ -1272,11 +1272,12 @@ public partial class SvgEditorCanvas : UserControl
 
     public UIElement GetExportSurface()
     {
-        Grid host = new Grid { Width = _doc.Width, Height = _doc.Height };
-        Canvas dc = new Canvas { Width = _doc.Width, Height = _doc.Height, Background = Brushes.Transparent };
-        SvgRenderer.RenderToCanvas(dc, _doc);
-        if (!_doc.TransparentBackground)
-            host.Background = TryBrush(_doc.BackgroundColor) ?? Brushes.White;
+        SvgDocumentModel doc = Document;
+        Grid host = new Grid { Width = doc.Width, Height = doc.Height };
+        Canvas dc = new Canvas { Width = doc.Width, Height = doc.Height, Background = Brushes.Transparent };
+        SvgRenderer.RenderToCanvas(dc, doc);
+        if (!doc.TransparentBackground)
+            host.Background = TryBrush(doc.BackgroundColor) ?? Brushes.White;
         host.Children.Add(dc);
         host.Measure(new Size(host.Width, host.Height));
         host.Arrange(new Rect(0, 0, host.Width, host.Height));
