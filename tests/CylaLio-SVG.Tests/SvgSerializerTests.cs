@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using CylaLio.Svg.Services;
 using Xunit;
 
@@ -74,5 +75,22 @@ public class SvgSerializerTests
         var rect = Assert.Single(doc.Elements);
         Assert.Equal(("translate(10,20)", 30d), (rect.GetAttr("_transform"), rect.GetDouble("_rot")));
         Assert.DoesNotContain(rect.Attributes.Keys, k => k is "transform" or "data-transform");
+    }
+
+    [Fact]
+    public void Parse_KeepsEveryDefsAddsTheArrowMarkers_AndKeepsAttributeNamespaces()
+    {
+        var doc = SvgSerializer.Parse("""
+            <svg xmlns="http://www.w3.org/2000/svg" xmlns:xlink="http://www.w3.org/1999/xlink">
+              <defs><linearGradient id="a"/></defs>
+              <defs><radialGradient id="b"/></defs>
+              <use xlink:href="#a"/>
+            </svg>
+            """);
+
+        var defs = XElement.Parse(doc.DefsXml["defs"]);
+        Assert.Equal(["a", "b", "arrow-end", "arrow-start"], defs.Elements().Select(e => e.Attribute("id")?.Value));
+        var (key, value) = Assert.Single(Assert.Single(doc.Elements).Attributes);
+        Assert.Equal(((XNamespace)"http://www.w3.org/1999/xlink" + "href", "#a"), ((XName)key, value));
     }
 }

@@ -80,7 +80,10 @@ public static class SvgSerializer
         {
             if (child.Name.LocalName == "defs")
             {
-                doc.DefsXml["defs"] = child.ToString(SaveOptions.DisableFormatting);
+                // 有多个 defs 时并进第一个，前面的渐变、marker 等不丢
+                var merged = doc.DefsXml.TryGetValue("defs", out var earlier) ? XElement.Parse(earlier) : null;
+                merged?.Add(child.Nodes());
+                doc.DefsXml["defs"] = (merged ?? child).ToString(SaveOptions.DisableFormatting);
                 continue;
             }
 
@@ -122,7 +125,8 @@ public static class SvgSerializer
                 continue;
             }
 
-            model.SetAttr(attr.Name.LocalName, attr.Value);
+            // 带命名空间的属性（xlink:href、xml:space）按 {命名空间}名字 存，写回时还是带命名空间的属性
+            model.SetAttr(attr.Name.ToString(), attr.Value);
         }
 
         AbsorbTransformData(model);
@@ -358,6 +362,16 @@ public static class SvgSerializer
         if (!doc.DefsXml.ContainsKey("defs"))
         {
             doc.DefsXml["defs"] = BuildDefaultDefs().ToString(SaveOptions.DisableFormatting);
+        }
+
+        // 导入文件自带的 defs 里没有箭头 marker 时补上
+        var defs = XElement.Parse(doc.DefsXml["defs"]);
+        var ids = defs.Descendants().Select(e => e.Attribute("id")?.Value).ToHashSet();
+        var missing = BuildDefaultDefs().Elements().Where(mk => !ids.Contains(mk.Attribute("id")!.Value)).ToList();
+        if (missing.Count > 0)
+        {
+            defs.Add(missing);
+            doc.DefsXml["defs"] = defs.ToString(SaveOptions.DisableFormatting);
         }
     }
 
