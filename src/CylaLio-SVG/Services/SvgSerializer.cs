@@ -157,6 +157,8 @@ public static class SvgSerializer
     // ================== Save ==================
     public static string Serialize(SvgDocumentModel doc)
     {
+        // 写 defs 时会改元素的 fill/filter，在副本上做，编辑中的文档不变
+        doc = doc.Clone();
         var svg = new XElement(SvgNs + "svg",
             new XAttribute("xmlns", SvgNs.NamespaceName),
             new XAttribute("width", doc.Width.ToString(CultureInfo.InvariantCulture)),
