@@ -364,6 +364,7 @@ public static class SvgSerializer
         if (!doc.DefsXml.ContainsKey("defs"))
         {
             doc.DefsXml["defs"] = BuildDefaultDefs().ToString(SaveOptions.DisableFormatting);
+            return;
         }
 
         // 导入文件自带的 defs 里没有箭头 marker 时补上
